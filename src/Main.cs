@@ -28,7 +28,7 @@ namespace TorveNor
         /// </summary>
         public static string UserOutputFolder = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\TorveNor";
         public static bool UserHasPreload = false;
-        public static bool UserConfigured = true;
+        public static bool UserConfigured = false;
         public static string UserUCLeft = "???";
         public static bool UserDisplayEstimatorUC = true;
 

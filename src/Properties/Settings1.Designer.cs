@@ -17,5 +17,16 @@ namespace TorveNor.Properties
                 return defaultInstance;
             }
         }
+
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://api.connector.example")]
+        public string RendazoHost
+        {
+            get
+            {
+                return ((string)(this["RendazoHost"]));
+            }
+        }
     }
 }

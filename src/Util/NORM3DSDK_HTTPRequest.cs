@@ -27,7 +27,7 @@ namespace TorveNor.Util
         /// </summary>
         public delegate void ProgressCallback(long byteSend, long byteTotalToSend);
 
-        string RENDAZO_HOST = "https://api.connector.example";
+        string RENDAZO_HOST = Properties.Settings.Default.RendazoHost;
 
         private string Username;
         private string Password;
