@@ -1,7 +1,7 @@
-using System.Diagnostics;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using TorveNor.Util;
 
 namespace TorveNor.Commands
 {
@@ -18,7 +18,7 @@ namespace TorveNor.Commands
 
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            Process.Start(UrlViewer);
+            DesktopShell.Open(UrlViewer);
             return Result.Succeeded;
         }
     }
