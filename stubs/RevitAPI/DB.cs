@@ -318,20 +318,20 @@ namespace Autodesk.Revit.DB
 
         /// <summary>
         /// Writes folder + name + ".ifc": a STEP file with the project and one proxy entity per
-        /// element of the document.
+        /// element of the document, whose GlobalId is made from its element id.
         /// </summary>
         public bool Export(string folder, string name, IFCExportOptions options)
         {
             var ifc = new StringBuilder();
             ifc.AppendLine("ISO-10303-21;");
             ifc.AppendLine("HEADER;");
-            ifc.AppendLine($"FILE_NAME('{name}.ifc','{DateTime.Now:s}',(''),(''),'','Revit stand-in','');");
+            ifc.AppendLine($"FILE_NAME('{name}.ifc','',(''),(''),'','Revit stand-in','');");
             ifc.AppendLine($"FILE_SCHEMA(('{(options.FileVersion == IFCVersion.IFC2x3 ? "IFC2X3" : "IFC4")}'));");
             ifc.AppendLine("ENDSEC;");
             ifc.AppendLine("DATA;");
-            ifc.AppendLine($"#1=IFCPROJECT('{Guid.NewGuid():N}',$,'{Title}',$,$,$,$,$,$);");
+            ifc.AppendLine($"#1=IFCPROJECT('{0:D22}',$,'{Title}',$,$,$,$,$,$);");
             foreach (var element in Elements)
-                ifc.AppendLine($"#{element.Id.IntegerValue + 1}=IFCBUILDINGELEMENTPROXY('{Guid.NewGuid():N}',$,'{element.Name}',$,'{element.GetType().Name}',$,$,$,$);");
+                ifc.AppendLine($"#{element.Id.IntegerValue + 1}=IFCBUILDINGELEMENTPROXY('{element.Id.IntegerValue:D22}',$,'{element.Name}',$,'{element.GetType().Name}',$,$,$,$);");
             ifc.AppendLine("ENDSEC;");
             ifc.AppendLine("END-ISO-10303-21;");
             File.WriteAllText(Path.Combine(folder, name + ".ifc"), ifc.ToString());
