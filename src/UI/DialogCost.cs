@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace TorveNor.UI
@@ -19,6 +20,12 @@ private Button bCancel;
 /// Starts false, so closing the window any other way, such as the title bar, counts as cancelling.
 /// </summary>
 private bool acceptToContinue = false;
+/// <summary>
+/// Read before the Form constructor installs its own. The processing worker shows this dialog,
+/// then blocks on HTTP calls whose continuations would wait for the dialog's context, which .NET
+/// takes back when the modal loop ends but Mono leaves in place; ShowDialog restores this one.
+/// </summary>
+private readonly SynchronizationContext callerSynchronizationContext = SynchronizationContext.Current;
 
 public DialogCost(string msg)
 {
@@ -53,6 +60,13 @@ private void bCancel_Click(object sender, EventArgs e)
 {
 	this.acceptToContinue = false;
 	this.Close();
+}
+
+public new DialogResult ShowDialog()
+{
+	var result = base.ShowDialog();
+	SynchronizationContext.SetSynchronizationContext(this.callerSynchronizationContext);
+	return result;
 }
 
 protected override void Dispose(bool disposing)
