@@ -126,6 +126,51 @@ namespace TorveNor.Tests
         }
 
         [Fact]
+        public void DecliningTheEstimateUploadsNothingAndKeepsTheCheckBoxChoice()
+        {
+            using (var revit = new Revit())
+            {
+                var service = revit.StartService();
+                service.CreditUC(Revit.Email, 50);
+                revit.StoreAccount();
+                var host = revit.Start(revit.MakePointClouds());
+                revit.Dialogs.Answer<DialogCost>(dialog =>
+                {
+                    ((System.Windows.Forms.CheckBox)Dialogs.Find(dialog, "cbDisplayEstimatorUC")).Checked = false;
+                    Dialogs.Click(dialog, "bCancel");
+                });
+                host.Click("ConnectProcess");
+
+                host.Click("ConnectProcess");
+                revit.WaitForTask();
+
+                Assert.Empty(service.UploadedHashes);
+                Assert.Equal("Process", host.Button("ConnectProcess").ItemText);
+                revit.Start();
+                Assert.False(Main.UserDisplayEstimatorUC);
+            }
+        }
+
+        [Fact]
+        public void AResultThatCannotBeLoadedIsReportedAndLeavesTheDocument()
+        {
+            using (var revit = new Revit())
+            {
+                revit.StoreAccount();
+                var host = revit.Start(revit.MakePointClouds());
+                var notAZip = Path.Combine(revit.Folder, "scan_a.rcs");
+
+                LoadRCP.RcpFilenameToLoad = notAZip;
+                LoadRCP.DocToUse = host.Document;
+                MenuPanel.LoadRCPEvent.Raise();
+                host.Idle();
+
+                Assert.Contains("unable to import Point Cloud result", revit.Dialogs.Seen.Single());
+                Assert.Equal(2, host.PointClouds.Count());
+            }
+        }
+
+        [Fact]
         public void ProcessStopsAtTheUCMessageWithoutEnoughUC()
         {
             using (var revit = new Revit())
