@@ -44,7 +44,7 @@ namespace TorveNor.Tests
                 revit.Start();
 
                 Assert.Equal(("dora@example.com", "pw", true), (Main.UserEmail, Main.UserPassword, Main.UserDisplayEstimatorUC));
-                Assert.Equal(Path.Combine(revit.Folder, "TorveNor"), Main.UserOutputFolder);
+                Assert.Equal(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal) + @"\TorveNor", Main.UserOutputFolder);
                 // Not configured, so the welcome dialog asks again.
                 Assert.False(Main.UserConfigured);
                 Assert.StartsWith("Welcome to TorveNor", revit.Dialogs.Seen.Single());

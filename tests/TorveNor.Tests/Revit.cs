@@ -95,17 +95,9 @@ namespace TorveNor.Tests
         /// <summary>Opens a document with these point clouds and loads the add-in.</summary>
         public Host Start(params string[] pointClouds)
         {
-            // What a new Revit process starts with.
-            Main.UserEmail = "name@domain.tld";
-            Main.UserPassword = "******";
-            Main.UserOutputFolder = Path.Combine(Folder, "TorveNor");
-            Main.UserConfigured = false;
-            Main.UserUCLeft = "???";
-            Main.UserDisplayEstimatorUC = true;
-            Main.ProcessingStatus = "COMPLETED";
-            Main.ProcessingTask = null;
-            Main.CancellationTokenSource = null;
-            Viewer.UrlViewer = "";
+            // What a new Revit process starts with: the add-in's statics as the code initializes them.
+            typeof(Main).TypeInitializer.Invoke(null, null);
+            typeof(Viewer).TypeInitializer.Invoke(null, null);
             Host = new Host(pointClouds);
             Host.LoadAddins(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TorveNor.addin"));
             return Host;
