@@ -550,7 +550,7 @@ namespace TorveNor.Commands
                         var response_upload_file_ifc_json = response_upload_file_ifc as JsonObject;
                         if(response_upload_file_ifc_json == null || !response_upload_file_ifc_json.ContainsKey("result") || (string)response_upload_file_ifc_json["result"] != "OK") {
                             var toDisplayErr = "ERROR: something wrong during uploading of the digital model.";
-                            if(response_upload_file_ifc_json.ContainsKey("msg")) {
+                            if(response_upload_file_ifc_json != null && response_upload_file_ifc_json.ContainsKey("msg")) {
                                 toDisplayErr += "\n" + (string)response_upload_file_ifc_json["msg"];
                             }
                             ReinitializeMenuDisplayErrorMsg(ct, toDisplayErr, "Unable to upload");
@@ -591,7 +591,7 @@ namespace TorveNor.Commands
                         var response_upload_file_json = response_upload_file as JsonObject;
                         if(response_upload_file_json == null || !response_upload_file_json.ContainsKey("result") || (string)response_upload_file_json["result"] != "OK") {
                             last_err_msg = "ERROR: something wrong happened during uploading of `" + absolutePath + "`";
-                            if(response_upload_file_json.ContainsKey("msg")) {
+                            if(response_upload_file_json != null && response_upload_file_json.ContainsKey("msg")) {
                                 last_err_msg += "\n" + (string)response_upload_file_json["msg"];
                             }
                             has_error_during_uploading = true;
@@ -685,7 +685,7 @@ namespace TorveNor.Commands
                         DisplayErrorMessageNeedUC();
                         return;
                     }
-                    DisplayErrorMessageBox("ERROR: something wrong happened during the starting of the processing. Please contact RENDAZO team support at support@vendor.example.\n\nData related to the error:\n" + response_start_job_json.ToJsonString(), "Unable to start processing");
+                    DisplayErrorMessageBox("ERROR: something wrong happened during the starting of the processing. Please contact RENDAZO team support at support@vendor.example.\n\nData related to the error:\n" + response_start_job?.ToJsonString(), "Unable to start processing");
                     return;
                 }
                 Main.ProcessingRequestId = (string)response_start_job_json["processing_request_id"];
@@ -709,11 +709,11 @@ namespace TorveNor.Commands
 
                     // The URLs are read on every poll, whatever the result field says, so the last
                     // value the service sent is the one kept.
-                    if (response_check_job_json.ContainsKey("url_viewer"))
+                    if (response_check_job_json != null && response_check_job_json.ContainsKey("url_viewer"))
                     {
                         viewerURL = (string)response_check_job_json["url_viewer"];
                     }
-                    if (response_check_job_json.ContainsKey("url_result_pc"))
+                    if (response_check_job_json != null && response_check_job_json.ContainsKey("url_result_pc"))
                     {
                         resultPCURL = (string)response_check_job_json["url_result_pc"];
                     }
@@ -729,7 +729,7 @@ namespace TorveNor.Commands
                         }
                     }
 
-                    if (response_check_job_json.ContainsKey("step") && ((string)response_check_job_json["step"]) != "")
+                    if (response_check_job_json != null && response_check_job_json.ContainsKey("step") && ((string)response_check_job_json["step"]) != "")
                     {
                         // A step is shown only when it has exactly one slash: "3/7" is shown as "3
                         // / 7", and any other shape is ignored.

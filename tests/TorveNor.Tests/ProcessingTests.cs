@@ -218,6 +218,38 @@ namespace TorveNor.Tests
         }
 
         [Fact]
+        public void RepliesThatAreNoJsonObjectStopTheUploadOrArePolledAgain()
+        {
+            using (var revit = new Revit())
+            {
+                revit.StartService().CreditUC(Revit.Email, 50);
+                revit.StoreAccount();
+                var host = revit.Start(revit.MakePointClouds());
+                revit.Dialogs.Answer<DialogCost>(dialog => Dialogs.Click(dialog, "bContinue"));
+                host.Click("ConnectProcess");
+
+                // The IFC is the first upload of a processing.
+                revit.GarbleNext("/upload");
+                host.Click("ConnectProcess");
+                revit.WaitForTask();
+                Assert.Contains("something wrong during uploading of the digital model", revit.Dialogs.Seen.Last());
+                Assert.Equal("Process", host.Button("ConnectProcess").ItemText);
+
+                revit.GarbleNext("/upload");
+                host.Click("Pre-Upload");
+                revit.WaitForTask();
+                Assert.Contains("something wrong happened during uploading of `", revit.Dialogs.Seen.Last());
+                Assert.True(host.Button("Pre-Upload").Enabled);
+
+                revit.GarbleNext("/check_result");
+                host.Click("ConnectProcess");
+                revit.WaitForTask();
+                Assert.Equal(3, host.PointClouds.Count());
+                Assert.Equal("Process", host.Button("ConnectProcess").ItemText);
+            }
+        }
+
+        [Fact]
         public void PreUploadSendsOnlyWhatTheServiceLacksAndStartsNothing()
         {
             using (var revit = new Revit())

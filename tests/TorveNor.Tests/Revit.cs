@@ -5,8 +5,10 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using ProcessingService;
@@ -32,6 +34,8 @@ namespace TorveNor.Tests
         public const string Email = "ann@example.com";
         public const string Password = "secret";
         public Service Service;
+        private HttpListener front;
+        private readonly List<string> garbled = new List<string>();
 
         public Revit()
         {
@@ -45,14 +49,77 @@ namespace TorveNor.Tests
         /// </summary>
         public Service StartService(int steps = 0)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            var port = FreePort();
             Service = new Service($"http://127.0.0.1:{port}/", new Dictionary<string, string> { [Email] = Password }, steps);
             Service.Start();
             Properties.Settings.Default["RendazoHost"] = $"http://127.0.0.1:{port}";
             return Service;
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// The next request to path gets "[]", JSON that is no object, from a server put in front
+        /// of the service that passes every other request on.
+        /// </summary>
+        public void GarbleNext(string path)
+        {
+            lock (garbled)
+                garbled.Add(path);
+            if (front != null)
+                return;
+            var service = Properties.Settings.Default.RendazoHost;
+            var port = FreePort();
+            front = new HttpListener();
+            front.Prefixes.Add($"http://127.0.0.1:{port}/");
+            front.Start();
+            new Thread(() =>
+            {
+                while (front.IsListening)
+                {
+                    try
+                    {
+                        var context = front.GetContext();
+                        ThreadPool.QueueUserWorkItem(_ => PassOn(context, service));
+                    }
+                    catch (Exception) when (!front.IsListening)
+                    {
+                    }
+                }
+            }) { IsBackground = true }.Start();
+            Properties.Settings.Default["RendazoHost"] = $"http://127.0.0.1:{port}";
+        }
+
+        private void PassOn(HttpListenerContext context, string service)
+        {
+            var request = context.Request;
+            var content = new MemoryStream();
+            request.InputStream.CopyTo(content);
+            bool garble;
+            lock (garbled)
+                garble = garbled.Remove(request.Url.AbsolutePath);
+            var body = Encoding.UTF8.GetBytes("[]");
+            if (!garble)
+            {
+                var message = new HttpRequestMessage(new HttpMethod(request.HttpMethod), service + request.Url.PathAndQuery);
+                message.Headers.TryAddWithoutValidation("Authorization", request.Headers["Authorization"]);
+                if (request.HasEntityBody)
+                {
+                    message.Content = new ByteArrayContent(content.ToArray());
+                    message.Content.Headers.TryAddWithoutValidation("Content-Type", request.ContentType);
+                }
+                using (var client = new HttpClient())
+                    body = client.SendAsync(message).Result.Content.ReadAsByteArrayAsync().Result;
+            }
+            context.Response.OutputStream.Write(body, 0, body.Length);
+            context.Response.Close();
         }
 
         /// <summary>Stores the account as the Options dialog does, results going under Folder.</summary>
@@ -128,6 +195,7 @@ namespace TorveNor.Tests
             Dialogs.Dispose();
             Host?.Shutdown();
             Service?.Dispose();
+            front?.Close();
             Directory.Delete(Folder, true);
         }
     }
