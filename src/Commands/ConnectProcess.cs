@@ -889,6 +889,9 @@ namespace TorveNor.Commands
                 ReinitializeMenuDisplayErrorMsg(ct);
 
             }, ct);
+            // An exception inside the worker would end it silently, with the menu left on its
+            // progress: it is shown and the menu reset.
+            Main.ProcessingTask.ContinueWith(task => ReinitializeMenuDisplayErrorMsg(ct, "ERROR: something wrong happened during the processing.\n\n" + task.Exception.InnerException.ToString(), "Processing error"), TaskContinuationOptions.OnlyOnFaulted);
 
 
             MenuPanel.PbConnectProcess.ItemText = "Cancel";

@@ -218,6 +218,29 @@ namespace TorveNor.Tests
         }
 
         [Fact]
+        public void AFaultInTheWorkerIsShownAndResetsTheMenu()
+        {
+            using (var revit = new Revit())
+            {
+                revit.StartService().CreditUC(Revit.Email, 50);
+                revit.StoreAccount();
+                // The output folder can't be made: a file holds its name.
+                File.WriteAllText(Path.Combine(revit.Folder, "results"), "");
+                var host = revit.Start(revit.MakePointClouds());
+                revit.Dialogs.Answer<DialogCost>(dialog => Dialogs.Click(dialog, "bContinue"));
+                host.Click("ConnectProcess");
+
+                host.Click("ConnectProcess");
+                Revit.WaitUntil(() => revit.Dialogs.Seen.Count == 2);
+                host.Idle();
+
+                Assert.Contains("IOException", revit.Dialogs.Seen.Last());
+                Assert.Equal("Process", host.Button("ConnectProcess").ItemText);
+                Assert.True(host.Button("Pre-Upload").Enabled);
+            }
+        }
+
+        [Fact]
         public void RepliesThatAreNoJsonObjectStopTheUploadOrArePolledAgain()
         {
             using (var revit = new Revit())
