@@ -932,6 +932,7 @@ namespace TorveNor.Commands
                     if (!document.Export(folderpath, subdir, exportIfcOptions))
                     {
                         MessageBox.Show("ERROR: unable to export .ifc !");
+                        return "";
                     }
                     // GetTempPath ends with a separator, giving "<temp>\out.ifc". The fixed name
                     // means each run overwrites the previous export.
