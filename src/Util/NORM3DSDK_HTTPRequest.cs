@@ -43,8 +43,8 @@ namespace TorveNor.Util
         }
 
         /// <summary>
-        /// Expects a 4-byte length followed by that many bytes. An empty file yields nothing. A
-        /// short header or body throws InvalidOperationException.
+        /// Expects chunks of a 4-byte length followed by that many bytes, up to the end of the file.
+        /// An empty file yields nothing. A short header or body throws InvalidOperationException.
         /// </summary>
         public static IEnumerable<byte[]> ReadChunks(string path)
         {
@@ -55,32 +55,36 @@ namespace TorveNor.Util
                                               System.IO.FileAccess.Read,
                                               System.IO.FileShare.Read))
             {
-                int nread = fs.Read(szbuff, 0, 4);
+                while (true)
+                {
+                    int nread = fs.Read(szbuff, 0, 4);
 
-                if (nread == 0)
-                    yield break;
+                    if (nread == 0)
+                        yield break;
 
-                if (nread != 4)
-                    throw new InvalidOperationException("Invalid header");
+                    if (nread != 4)
+                        throw new InvalidOperationException("Invalid header");
 
-                // BitConverter uses machine byte order, which is little-endian on Windows. For
-                // example, bytes 10 00 00 00 give 16.
-                int szChunk = BitConverter.ToInt32(szbuff, 0);
+                    // BitConverter uses machine byte order, which is little-endian on Windows. For
+                    // example, bytes 10 00 00 00 give 16.
+                    int szChunk = BitConverter.ToInt32(szbuff, 0);
 
-                byte[] buffSend = new byte[szChunk];
+                    byte[] buffSend = new byte[szChunk];
 
-                nread = fs.Read(buffSend, 0, szChunk);
+                    nread = fs.Read(buffSend, 0, szChunk);
 
-                if (nread != szChunk)
-                    throw new InvalidOperationException("Missing data");
+                    if (nread != szChunk)
+                        throw new InvalidOperationException("Missing data");
 
-                yield return buffSend;
+                    yield return buffSend;
+                }
             }
         }
 
         /// <summary>
         /// Takes an absolute URL, not one built from RENDAZO_HOST, and sends no Authorization
-        /// header. Returns {"result":"OK"} unless an exception is thrown.
+        /// header. Returns {"result":"OK"} unless an exception is thrown or the status is an
+        /// error, which writes nothing to the file.
         /// </summary>
         public JsonNode DownloadFile(string url, string filename, CancellationToken ct, ProgressCallback progressCallback = null)
         {
@@ -111,11 +115,13 @@ namespace TorveNor.Util
             try
             {
                 var response = httpClient.GetAsync(url, ct).GetAwaiter().GetResult();
+                response.EnsureSuccessStatusCode();
                 Stream resultFile = response.Content.ReadAsStreamAsync().GetAwaiter().GetResult();
                 // FileMode.Create overwrites any existing file at that path.
-                FileStream outputStream = new FileStream(filename, FileMode.Create);
-                resultFile.CopyToAsync(outputStream, 10240, ct).GetAwaiter().GetResult();
-                outputStream.Close();
+                using (FileStream outputStream = new FileStream(filename, FileMode.Create))
+                {
+                    resultFile.CopyToAsync(outputStream, 10240, ct).GetAwaiter().GetResult();
+                }
             }
             catch (HttpRequestException httpException)
             {

@@ -343,16 +343,29 @@ namespace TorveNor.Tests
         }
 
         [Fact]
-        public void ReadChunksReadsALengthPrefixedChunkAndRejectsAShortHeader()
+        public void ReadChunksReadsEachLengthPrefixedChunkAndRejectsAShortHeader()
         {
             using (var revit = new Revit())
             {
                 var chunks = Path.Combine(revit.Folder, "chunks");
-                File.WriteAllBytes(chunks, new byte[] { 3, 0, 0, 0, (byte)'a', (byte)'b', (byte)'c' });
-                Assert.Equal("abc", System.Text.Encoding.ASCII.GetString(NORM3DSDK_HTTPRequest.ReadChunks(chunks).Single()));
+                File.WriteAllBytes(chunks, new byte[] { 3, 0, 0, 0, (byte)'a', (byte)'b', (byte)'c', 1, 0, 0, 0, (byte)'d' });
+                Assert.Equal(new[] { "abc", "d" }, NORM3DSDK_HTTPRequest.ReadChunks(chunks).Select(System.Text.Encoding.ASCII.GetString));
 
                 File.WriteAllBytes(chunks, new byte[] { 3, 0 });
                 Assert.Equal("Invalid header", Assert.Throws<System.InvalidOperationException>(() => NORM3DSDK_HTTPRequest.ReadChunks(chunks).ToList()).Message);
+            }
+        }
+
+        [Fact]
+        public void DownloadFileAnsweredWithAnErrorStatusFails()
+        {
+            using (var revit = new Revit())
+            {
+                revit.StartService();
+
+                var reply = new NORM3DSDK_HTTPRequest().DownloadFile(Properties.Settings.Default.RendazoHost + "/result/unknown.zip", Path.Combine(revit.Folder, "out.zip"), CancellationToken.None);
+
+                Assert.Equal("FAIL", (string)reply["result"]);
             }
         }
     }
