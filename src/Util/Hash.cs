@@ -10,8 +10,11 @@ namespace TorveNor.Util
         /// </summary>
         public static string ComputeSha256Hex(byte[] data)
         {
-            return BitConverter.ToString(SHA256.Create().ComputeHash(data))
-                  .Replace("-", String.Empty);
+            using (var sha256 = SHA256.Create())
+            {
+                return BitConverter.ToString(sha256.ComputeHash(data))
+                      .Replace("-", String.Empty);
+            }
         }
     }
 }
