@@ -153,7 +153,8 @@ namespace TorveNor.Tests
             var bin = Path.Combine(Folder, "bin");
             Directory.CreateDirectory(bin);
             var opened = Path.Combine(Folder, "opened");
-            File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\nprintf '%s' \"$1\" > '" + opened + "'\n");
+            // Written aside, then moved, so that the file is whole once it exists.
+            File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\nprintf '%s' \"$1\" > '" + opened + ".part' && mv '" + opened + ".part' '" + opened + "'\n");
             Process.Start("chmod", "+x " + bin + "/xdg-open").WaitForExit();
             Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
             return opened;
