@@ -78,23 +78,20 @@ namespace TorveNor.Commands
             var response_json = response as JsonObject;
             // "Contacted" requires result "OK". "Ready" also requires UC_left, and uc stays 0
             // unless ready.
-            var constacted = response_json != null && response_json.ContainsKey("result") && (string)response_json["result"] == "OK";
-            if (constacted && response_json.ContainsKey("UC_left")) {
+            var contacted = response_json != null && response_json.ContainsKey("result") && (string)response_json["result"] == "OK";
+            if (contacted && response_json.ContainsKey("UC_left")) {
                 ready = true;
                 uc = (int)response_json["UC_left"];
             }
-            return (constacted, ready, uc);
+            return (contacted, ready, uc);
         }
 
         private static void UpdatePulldownButton(CancellationToken ct, bool is_thread = true)
         {
-            var contactted = false;
-            var ready = false;
-            var uc = 0;
-            (contactted, ready, uc) = GetUCLeft(ct);
+            var (contacted, ready, uc) = GetUCLeft(ct);
             // When the service gives no UC_left, UserUCLeft keeps its previous value, and the
             // label shows only "Connected".
-            if (contactted) {
+            if (contacted) {
                 if (ready) {
                     Main.UserUCLeft = uc.ToString();
                 }
@@ -212,10 +209,10 @@ namespace TorveNor.Commands
                     // The scans of an .rcp are looked for in a " Support" folder next to it, named
                     // after the .rcp with its last four characters removed. For example,
                     // dir\site.rcp gives dir\site Support\<scan>.rcs.
-                    var standarrdised_folder = Directory.GetParent(full_path)?.ToString() + "\\" + filename_prefix + " Support\\";
+                    var standardised_folder = Directory.GetParent(full_path)?.ToString() + "\\" + filename_prefix + " Support\\";
                     for (int i_filename = 0; i_filename < rcs_names.Count; i_filename++)
                     {
-                        var filename_abs = standarrdised_folder + rcs_names[i_filename] + ".rcs";
+                        var filename_abs = standardised_folder + rcs_names[i_filename] + ".rcs";
                         
                         filenames.Add(filename_abs);
                     }
@@ -319,12 +316,11 @@ namespace TorveNor.Commands
                 }
                 
 
-				int uc_left;
                 if (!response_json.ContainsKey("UC_left")) {
                     MessageBox.Show("ERROR: Unexpected data received. Please make sure you have installed last version of the plugin.", "Malformed data");
                     return Result.Failed;
                 }
-                uc_left = (int)response_json["UC_left"];
+                var uc_left = (int)response_json["UC_left"];
 
 
                 Main.UserUCLeft = uc_left.ToString();
@@ -333,7 +329,7 @@ namespace TorveNor.Commands
                 MenuPanel.DbMenu.ItemText = "Connected" + "\nUC left: " + Main.UserUCLeft;
                 MenuPanel.PbConnectProcess.ItemText = "Process";
 
-                ButtonIcon.Set(MenuPanel.PbConnectProcess, ButtonIcon.GetEmbeddedBitmapSource("TorveNor.Images.logo.png"));
+                ButtonIcon.Set(MenuPanel.PbConnectProcess, ButtonIcon.GetEmbeddedBitmapSource(MenuPanel.PathIconProcess));
 
                 MenuPanel.PbDisconnect.Visible = true;
 
@@ -364,10 +360,7 @@ namespace TorveNor.Commands
 
             var document = uiDoc.Document;
 
-            bool contacted;
-            bool ready;
-            int uc_left;
-            (contacted, ready, uc_left) = GetUCLeft(CancellationToken.None);
+            var (contacted, ready, uc_left) = GetUCLeft(CancellationToken.None);
 
             if (!contacted) {
                 DisplayErrorMessageBox("ERROR: unable to authenticate to RENDAZO plateform.", "Authentication error");
@@ -402,8 +395,7 @@ namespace TorveNor.Commands
             }
             catch (Exception ex)
             {
-                var _msg = ex.ToString();
-                DisplayErrorMessageBox("ERROR: Unable to list input point clouds.\n\n" + _msg, "Input Point Cloud errors");
+                DisplayErrorMessageBox("ERROR: Unable to list input point clouds.\n\n" + ex.ToString(), "Input Point Cloud errors");
                 return Result.Succeeded;
             }
 
@@ -895,7 +887,7 @@ namespace TorveNor.Commands
 
 
             MenuPanel.PbConnectProcess.ItemText = "Cancel";
-            ButtonIcon.Set(MenuPanel.PbConnectProcess, ButtonIcon.GetEmbeddedBitmapSource("TorveNor.Images.icon_cancel.png"));
+            ButtonIcon.Set(MenuPanel.PbConnectProcess, ButtonIcon.GetEmbeddedBitmapSource(MenuPanel.PathIconCancel));
             MenuPanel.PbPreUpload.Enabled = false;
 
             return Result.Succeeded;
@@ -967,16 +959,16 @@ namespace TorveNor.Commands
             if (Main.ProcessingStatus == "IN_PROCESSING")
             {
                 // Ask confirmation to user
-                var dialod_confirmation_cancel = new DialogCancelProcessing();
-                dialod_confirmation_cancel.ShowDialog();
-                if(dialod_confirmation_cancel.getWantToContinueProcessing())
+                var dialog_confirmation_cancel = new DialogCancelProcessing();
+                dialog_confirmation_cancel.ShowDialog();
+                if(dialog_confirmation_cancel.getWantToContinueProcessing())
                 {
                     return Result.Succeeded;
                 }
             }
 
             MenuPanel.DbMenu.ItemText = "Cancelling" + "\n" + "...";
-            ButtonIcon.Set(MenuPanel.PbConnectProcess, ButtonIcon.GetEmbeddedBitmapSource("TorveNor.Images.logo.png"));
+            ButtonIcon.Set(MenuPanel.PbConnectProcess, ButtonIcon.GetEmbeddedBitmapSource(MenuPanel.PathIconProcess));
 
             // The token is cancelled before the remote call. The worker stops at its next
             // ThrowIfCancellationRequested or polling wait.
