@@ -63,7 +63,7 @@ namespace TorveNor
                     // read before a JsonException keep their new values.
                     JsonNode parsedUserSettings = JsonNode.Parse(credentials.Value.userSettingStr);
                     JsonObject parsedUserSettingsObj = parsedUserSettings as JsonObject;
-                    if ((parsedUserSettings as JsonObject).ContainsKey("outputFolder"))
+                    if (parsedUserSettingsObj.ContainsKey("outputFolder"))
                     {
                         UserOutputFolder = (string)parsedUserSettings["outputFolder"];
                     }
