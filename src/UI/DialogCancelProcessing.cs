@@ -26,7 +26,7 @@ public DialogCancelProcessing()
 	this.InitializeComponent();
 }
 
-private void OnClick(object Escape, EventArgs e)
+private void OnClick(object sender, EventArgs e)
 {
 	this.Close();
 }

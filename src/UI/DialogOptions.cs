@@ -4,7 +4,7 @@ using System.Windows.Forms;
 namespace TorveNor.UI
 {
     /// <summary>
-    /// Options dilalog form
+    /// Options dialog form
     /// </summary>
     public class DialogOptions : Form
     {
@@ -54,7 +54,7 @@ namespace TorveNor.UI
                 bCancel_Click(sender, e);
         }        
 
-        private void bCancel_Click(object Escape, EventArgs e)
+        private void bCancel_Click(object sender, EventArgs e)
         {
             // Exit            
             this.Close();

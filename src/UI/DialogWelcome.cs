@@ -52,7 +52,7 @@ namespace TorveNor.UI
         /// <summary>
         /// Closes without writing to Main, so edits in the boxes are dropped.
         /// </summary>
-        private void bCancel_Click(object Escape, EventArgs e)
+        private void bCancel_Click(object sender, EventArgs e)
         {
             Close();
         }

@@ -62,9 +62,7 @@ namespace TorveNor.UI
             // this method.
             ButtonIcon.Set(DbMenu.AddPushButton(folderButtonData), ButtonIcon.GetEmbeddedBitmapSource(PathIconFolder));
 
-            // The Options button is bound through the constant AboutDialogOptions, which names
-            // ShowDialogOptions.
-            var settingsButtonData = new PushButtonData("Options", "Options", assemblyPath, AboutDialogOptions);
+            var settingsButtonData = new PushButtonData("Options", "Options", assemblyPath, OptionsDialogCommand);
             ButtonIcon.Set(DbMenu.AddPushButton(settingsButtonData), ButtonIcon.GetEmbeddedBitmapSource(PathIconSettings));
 
             var aboutButtonData = new PushButtonData("About", "About", assemblyPath, AboutDialogCommand);
@@ -120,8 +118,8 @@ namespace TorveNor.UI
         /// <summary>   The about dialog command. </summary>
         private const string AboutDialogCommand = "TorveNor.Commands.ShowDialogAbout";
 
-        /// <summary>   The about dialog options. </summary>
-        private const string AboutDialogOptions = "TorveNor.Commands.ShowDialogOptions";
+        /// <summary>   The options dialog command. </summary>
+        private const string OptionsDialogCommand = "TorveNor.Commands.ShowDialogOptions";
 
         /// <summary>   The path icon email. </summary>
         private const string PathIconEmail = "TorveNor.Images.icon_email_16x16.png";
