@@ -179,23 +179,21 @@ namespace TorveNor.Commands
                 }
 
                 var path = ModelPathUtils.ConvertModelPathToUserVisiblePath(cloudType.GetPath());
-                string ProjectCloudDirectory;
+                string full_path;
                 if (Path.IsPathRooted(path))
                 {
-                    ProjectCloudDirectory = path;
+                    full_path = path;
                 }
                 else
                 {
                     // Relative paths are resolved against the application's point cloud root path.
-                    ProjectCloudDirectory = doc.Application.PointCloudsRootPath + "\\" + path;
+                    full_path = doc.Application.PointCloudsRootPath + "\\" + path;
                 }
 
                 var filenames = new List<string>();
                 if(cloudType.EngineIdentifier == "rcs") {
-                    filenames.Add(ProjectCloudDirectory);
+                    filenames.Add(full_path);
                 } else {
-                    var full_path = ProjectCloudDirectory;
-
                     // RCP that come from BIMAQ processing are not containing .rcs input point cloud files, so we don't need to extract rcs list
                     if(IsRCPComeFromBIMAQ(full_path)) {
                         // Such an .rcp adds no entries at all. If every cloud is of this kind, the
