@@ -145,7 +145,6 @@ namespace TorveNor.Util
         */
         public static void Save(string username, string secret, string comment)
         {
-            string targetName = CredentialTarget;
             // The blob holds UTF-16 bytes, two per character, so "abc" becomes 6 bytes. Load
             // halves the size to get 3 characters back.
             byte[] byteArray = Encoding.Unicode.GetBytes(secret);
@@ -159,7 +158,7 @@ namespace TorveNor.Util
             {
                 Type = CRED_TYPE_GENERIC,
                 Persist = CRED_PERSIST_LOCAL_MACHINE,
-                TargetName = targetName,
+                TargetName = CredentialTarget,
                 UserName = username,
                 CredentialBlobSize = (uint)byteArray.Length,
                 CredentialBlob = Marshal.AllocCoTaskMem(byteArray.Length),
@@ -186,7 +185,6 @@ namespace TorveNor.Util
             if (!CredRead(CredentialTarget, CRED_TYPE_GENERIC, 0, out credPtr))
                 return null;
 
-            bool success = false;
             string username = "";
             string password = "";
             string comment = "";
@@ -200,7 +198,6 @@ namespace TorveNor.Util
                 // bytes gives 3 UTF-16 characters.
                 password = Marshal.PtrToStringUni(credential.CredentialBlob, (int)credential.CredentialBlobSize / 2);
                 comment = credential.Comment;
-                success = true;
             }
             finally
             {
@@ -208,8 +205,6 @@ namespace TorveNor.Util
                 // finally releases it even if marshaling throws.
                 CredFree(credPtr);
             }
-            if (!success)
-                return null;
             return (username, password, comment);
         }
 

@@ -4,12 +4,10 @@ using System.Net.Http.Handlers;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json.Nodes;
-using System.IO.Compression;
 using System.IO;
 
 using System.Collections.Generic;
 using System.Text.Json;
-using System.Security.Cryptography;
 using System.Threading;
 
 
@@ -50,10 +48,10 @@ namespace TorveNor.Util
         {
             byte[] szbuff = new byte[4];
 
-            using (var fs = new System.IO.FileStream(path,
-                                              System.IO.FileMode.Open,
-                                              System.IO.FileAccess.Read,
-                                              System.IO.FileShare.Read))
+            using (var fs = new FileStream(path,
+                                              FileMode.Open,
+                                              FileAccess.Read,
+                                              FileShare.Read))
             {
                 while (true)
                 {
@@ -219,7 +217,7 @@ namespace TorveNor.Util
             httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.ASCII.GetBytes($"{Username}:{Password}")));
             string url = RENDAZO_HOST + endpoint;
             JsonNode responseObject = null;
-            StringContent stringContent = new StringContent(j.ToJsonString(), System.Text.Encoding.UTF8, "application/json");
+            StringContent stringContent = new StringContent(j.ToJsonString(), Encoding.UTF8, "application/json");
 
             try {
                 var response = httpClient.PostAsync(url, stringContent, ct).GetAwaiter().GetResult();
@@ -322,7 +320,7 @@ namespace TorveNor.Util
         public JsonNode EstimateUC(string ifcFullPath, CancellationToken ct)
         {
             // No progress callback is passed, so this upload reports no progress.
-            return SendFile($"/estimate_uc", ifcFullPath, ct, "input.dat");
+            return SendFile("/estimate_uc", ifcFullPath, ct, "input.dat");
         }
     }
 }
