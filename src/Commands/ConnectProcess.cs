@@ -929,7 +929,7 @@ namespace TorveNor.Commands
                     fullPathFile = folderpath + subdir + ".ifc";
 
                 }
-                catch(Exception ex)
+                catch(Exception)
                 {
                     fullPathFile = "";
                 }
